@@ -10,7 +10,6 @@ namespace SerialPortSender.Tests
     using System.Reflection;
     using System.Runtime.Serialization.Formatters.Binary;
     using System.Threading;
-    using System.Timers;
     using System.Windows.Forms;
     using SerialPortFileTransfer;
     using Xunit;

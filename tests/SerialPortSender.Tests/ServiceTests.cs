@@ -187,7 +187,7 @@ namespace SerialPortSender.Tests
         }
 
         /// <summary>
-        /// Reads what an earlier test left in the cable, until it is quiet.
+        /// Discards what an earlier test left in the cable, until it is quiet.
         /// </summary>
         private static void Drain(SerialPort receiver)
         {
@@ -199,9 +199,9 @@ namespace SerialPortSender.Tests
             while (receiver.BytesToRead > 0);
         }
 
-        private static object Call(object target, string name, params object[] args)
+        private static void Call(object target, string name, params object[] args)
         {
-            return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+            target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
         }
 
         private static T Field<T>(object target, string name)

@@ -238,10 +238,10 @@ namespace SerialPortFileTransfer
             {
                 FileInfo fileConfig = new FileInfo(strConfigPath);
                 dtLastModified = fileConfig.LastWriteTime;
-                this.tmrStaticTimer.Enabled = true;
-                this.tmrStaticTimer.Interval = this.ReadMinValue();
                 this.tmrStaticTimer.Elapsed -= new System.Timers.ElapsedEventHandler(this.tmrStaticTimer_Elapsed);
                 this.tmrStaticTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.tmrStaticTimer_Elapsed);
+                this.tmrStaticTimer.Enabled = true;
+                this.tmrStaticTimer.Interval = this.ReadMinValue();
                 this.tmrStaticTimer.Start();
             }
 

@@ -9,6 +9,7 @@ namespace SerialPortSender.Tests
     using System.Linq;
     using System.Reflection;
     using System.Runtime.Serialization.Formatters.Binary;
+    using System.Text;
     using System.Threading;
     using System.Windows.Forms;
     using SerialPortFileTransfer;
@@ -96,6 +97,21 @@ namespace SerialPortSender.Tests
                 Call(this.service, "OnStop");
                 Thread.Sleep(300);
                 Assert.Equal(0, receiver.BytesToRead);
+            }
+        }
+
+        [Fact]
+        public void SendTimerSendsWhenTheIntervalIsZero()
+        {
+            File.WriteAllText(Path.Combine(this.folder, "a.txt"), "sent");
+            this.WriteSettings(true, 0, 100, 5);
+            byte[] expected = Frame("a.txt", Encoding.ASCII.GetBytes("sent"));
+
+            using (SerialPort receiver = OpenReceiver())
+            {
+                this.HandPortToService(300000);
+                Call(this.service, "SettingPort");
+                Assert.Equal(expected, Receive(receiver, expected.Length));
             }
         }
 

@@ -97,8 +97,9 @@ namespace SerialPortFileTransfer
         {
             if (System.IO.File.Exists(strConfigPath))
             {
-                dsConfig = new DataSet();
-                dsConfig.ReadXml(strConfigPath);
+                DataSet dsRead = new DataSet();
+                dsRead.ReadXml(strConfigPath);
+                dsConfig = dsRead;
 
                 if (dsConfig.Tables[0].Rows.Count > 0 && dsConfig.Tables[0].Columns.Contains("LoggingActive"))
                 {
@@ -280,8 +281,9 @@ namespace SerialPortFileTransfer
             {
                 if (System.IO.File.Exists(this.strConfigPath))
                 {
-                    this.dsConfig = new DataSet();
-                    this.dsConfig.ReadXml(this.strConfigPath);
+                    DataSet dsRead = new DataSet();
+                    dsRead.ReadXml(this.strConfigPath);
+                    this.dsConfig = dsRead;
 
                     if (this.dsConfig.Tables[0].Rows.Count > 0 && this.dsConfig.Tables[0].Columns.Count > 2)
                     {
@@ -375,8 +377,9 @@ namespace SerialPortFileTransfer
             {
                 if (System.IO.File.Exists(strConfigPath))
                 {
-                    dsConfig = new DataSet();
-                    dsConfig.ReadXml(strConfigPath);
+                    DataSet dsRead = new DataSet();
+                    dsRead.ReadXml(strConfigPath);
+                    dsConfig = dsRead;
 
                     if (dsConfig.Tables[0].Rows.Count > 0 &&
                             dsConfig.Tables[0].Columns.Contains("Active") &&

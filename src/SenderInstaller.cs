@@ -160,38 +160,39 @@ namespace SerialPortFileTransfer
             assemblyLocPath = Path.GetDirectoryName(assemblyLocPath);
             AddEveryoneSecurity(assemblyLocPath);
             AddEveryoneSecurity(Path.Combine(assemblyLocPath, "Logs"));
+            base.Install(stateSaver);
 
             string filename = Path.Combine(assemblyLocPath, "subinacl.exe");
 
             try
             {
-                Process process = new Process();
-                process.StartInfo.WorkingDirectory = assemblyLocPath;
-                process.StartInfo.FileName = filename;
-                process.StartInfo.Arguments = " /SERVICE " + SenderService + " /Grant=Everyone=" + "TOP";
-                process.StartInfo.UseShellExecute = false;
-                process.Start();
+                using (Process process = new Process())
+                {
+                    process.StartInfo.WorkingDirectory = assemblyLocPath;
+                    process.StartInfo.FileName = filename;
+                    process.StartInfo.Arguments = " /SERVICE \"" + SenderService + "\" /Grant=Everyone=" + "TOP";
+                    process.StartInfo.UseShellExecute = false;
+                    process.Start();
+                }
             }
             catch (Exception ex)
             {
                 throw new InstallException(ex.Message);
             }
-
-            base.Install(stateSaver);
         }
 
         /// <summary>
-        /// Adds full permissions to Everyone
+        /// Adds read and execute permissions to Everyone
         /// </summary>
         /// <param name="path">Constant/User folder path.</param>
         public static void AddEveryoneSecurity(params string[] path)
         {
             try
             {
-                NTAccount account = new NTAccount("Everyone");
+                SecurityIdentifier account = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-                // This gives full control
-                FileSystemAccessRule ACL = new FileSystemAccessRule(account, FileSystemRights.FullControl, AccessControlType.Allow);
+                // This gives read and execute rights
+                FileSystemAccessRule ACL = new FileSystemAccessRule(account, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
 
                 for (int i = 0; i < path.Length; i++)
                 {

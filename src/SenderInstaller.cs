@@ -35,13 +35,13 @@ namespace SerialPortFileTransfer
         {
             try
             {
-                System.ServiceProcess.ServiceController receiverService = new System.ServiceProcess.ServiceController(SenderService);
+                System.ServiceProcess.ServiceController senderService = new System.ServiceProcess.ServiceController(SenderService);
 
-                if (receiverService != null)
+                if (senderService != null)
                 {
-                    if (receiverService.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+                    if (senderService.Status == System.ServiceProcess.ServiceControllerStatus.Running)
                     {
-                        receiverService.Stop();
+                        senderService.Stop();
                     }
                 }
 

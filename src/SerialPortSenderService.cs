@@ -522,8 +522,8 @@ namespace SerialPortFileTransfer
         /// <summary>
         /// Write message to log file
         /// </summary>
-        /// <param name="strFileName">string</param>
-        private void WriteLog(string strFileName)
+        /// <param name="strMessage">string</param>
+        private void WriteLog(string strMessage)
         {
             try
             {
@@ -538,7 +538,7 @@ namespace SerialPortFileTransfer
 
                 using (StreamWriter w = File.AppendText(Path.Combine(Application.StartupPath, "LogFile.txt")))
                 {
-                    w.WriteLine(DateTime.Now.ToString("dd/MMM/yyyy h:mm:ss tt") + "   -   " + strFileName);
+                    w.WriteLine(DateTime.Now.ToString("dd/MMM/yyyy h:mm:ss tt") + "   -   " + strMessage);
                 }
             }
 

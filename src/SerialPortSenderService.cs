@@ -316,9 +316,9 @@ namespace SerialPortFileTransfer
         }
 
         /// <summary>
-        /// Send binary file
+        /// Read binary file
         /// </summary>
-        private byte[] SendBinaryFile(string StrFileName)
+        private byte[] ReadBinaryFile(string StrFileName)
         {
             BinaryReader br;
             long lgSize;
@@ -461,7 +461,7 @@ namespace SerialPortFileTransfer
                     FileTransferBO fileCollection = new FileTransferBO();
                     fileCollection.FileName = filefoundFiles[i].ToString();
 
-                    byte[] Data = SendBinaryFile(System.IO.Path.Combine(strFolderDirectory, filefoundFiles[i].ToString()));
+                    byte[] Data = ReadBinaryFile(System.IO.Path.Combine(strFolderDirectory, filefoundFiles[i].ToString()));
 
                     this.WriteLog("Sending file - " + fileCollection.FileName);
                     fileCollection.FileContent = Data;

@@ -458,15 +458,15 @@ namespace SerialPortFileTransfer
 
                 for (int i = 0; i < filefoundFiles.Count; i++)
                 {
-                    FileTransferBO fileCollection = new FileTransferBO();
-                    fileCollection.FileName = filefoundFiles[i].ToString();
+                    FileTransferBO fileTransfer = new FileTransferBO();
+                    fileTransfer.FileName = filefoundFiles[i].ToString();
 
                     byte[] Data = ReadBinaryFile(System.IO.Path.Combine(strFolderDirectory, filefoundFiles[i].ToString()));
 
-                    this.WriteLog("Sending file - " + fileCollection.FileName);
-                    fileCollection.FileContent = Data;
+                    this.WriteLog("Sending file - " + fileTransfer.FileName);
+                    fileTransfer.FileContent = Data;
 
-                    byte[] abyFileData = ObjectToByteArray(fileCollection);
+                    byte[] abyFileData = ObjectToByteArray(fileTransfer);
 
                     for (int j = 0; j < abyFileData.Length; j += iTransferLimit)
                     {

@@ -393,7 +393,7 @@ namespace SerialPortFileTransfer
                         {
                             SerialPortWriter(dsConfig.Tables[0].Rows[0]["FilePath"].ToString(), extension);
 
-                            if (!CheckChanged())
+                            if (!IsConfigUnchanged())
                             {
                                 dTmrInterval = ReadMinValue();
 
@@ -417,9 +417,9 @@ namespace SerialPortFileTransfer
         }
 
         /// <summary>
-        /// Check for config file change
+        /// Check for config file change; true while it is unchanged
         /// </summary>
-        private bool CheckChanged()
+        private bool IsConfigUnchanged()
         {
             FileInfo fileConfig = new FileInfo(strConfigPath);
 

@@ -79,7 +79,7 @@ namespace SerialPortFileTransfer
         {
             try
             {
-                string assemblyLocPath = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
+                string assemblyLocPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 assemblyLocPath = Path.GetDirectoryName(assemblyLocPath);
                 this.DeleteDirectoryandFiles(assemblyLocPath + "\\Logs");
                 this.DeleteFile(assemblyLocPath + "\\LogFile.txt");
@@ -156,7 +156,7 @@ namespace SerialPortFileTransfer
         /// <param name="stateSaver">The state saver.</param>
         public override void Install(IDictionary stateSaver)
         {
-            string assemblyLocPath = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
+            string assemblyLocPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
             assemblyLocPath = Path.GetDirectoryName(assemblyLocPath);
             AddEveryoneSecurity(assemblyLocPath);
             AddEveryoneSecurity(Path.Combine(assemblyLocPath, "Logs"));

@@ -171,7 +171,7 @@ namespace SerialPortFileTransfer
                             this.serialPort = new System.IO.Ports.SerialPort();
                             this.serialPort.Close();
                             this.serialPort.PortName = this.strComPort;
-                            this.WriteLog("Opening COM port - " + this.serialPort.PortName.ToString());
+                            this.WriteLog("Opening COM port - " + this.serialPort.PortName);
                             this.serialPort.BaudRate = 115200;
                             this.WriteLog("BaudRate - " + this.serialPort.BaudRate.ToString());
                             this.serialPort.Parity = System.IO.Ports.Parity.None;
@@ -261,7 +261,7 @@ namespace SerialPortFileTransfer
 
             foreach (string p in ports)
             {
-                if (p.ToString().ToLower() == this.strComPort.ToLower())
+                if (p.ToLower() == this.strComPort.ToLower())
                 {
                     return true;
                 }
@@ -444,11 +444,11 @@ namespace SerialPortFileTransfer
 
                 for (int ifileindex = 0; ifileindex < strExtenstion.Count(); ifileindex++)
                 {
-                    if (!string.IsNullOrEmpty(strExtenstion[ifileindex].ToString()))
+                    if (!string.IsNullOrEmpty(strExtenstion[ifileindex]))
                     {
-                        foreach (FileInfo fileFolderFileInfo in ddLookupsFiles.GetFiles("*" + strExtenstion[ifileindex].ToString()))
+                        foreach (FileInfo fileFolderFileInfo in ddLookupsFiles.GetFiles("*" + strExtenstion[ifileindex]))
                         {
-                            if (fileFolderFileInfo.Extension.ToLower() == "." + strExtenstion[ifileindex].ToString().ToLower())
+                            if (fileFolderFileInfo.Extension.ToLower() == "." + strExtenstion[ifileindex].ToLower())
                             {
                                 filefoundFiles.Add(fileFolderFileInfo.Name);
                             }

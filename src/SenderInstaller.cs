@@ -192,7 +192,7 @@ namespace SerialPortFileTransfer
                 SecurityIdentifier account = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
                 // This gives read and execute rights
-                FileSystemAccessRule ACL = new FileSystemAccessRule(account, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
+                FileSystemAccessRule accessRule = new FileSystemAccessRule(account, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
 
                 for (int i = 0; i < path.Length; i++)
                 {
@@ -201,7 +201,7 @@ namespace SerialPortFileTransfer
                     if (folderInfo.Exists)
                     {
                         DirectorySecurity folderSecurity = folderInfo.GetAccessControl();
-                        folderSecurity.AddAccessRule(ACL);
+                        folderSecurity.AddAccessRule(accessRule);
                         folderInfo.SetAccessControl(folderSecurity);
                         folderInfo.Refresh();
                     }

@@ -439,14 +439,14 @@ namespace SerialPortFileTransfer
             try
             {
                 this.tmrStaticTimer.Stop();
-                DirectoryInfo ddLookupsFiles = new DirectoryInfo(strFolderDirectory);
+                DirectoryInfo folderInfo = new DirectoryInfo(strFolderDirectory);
                 ArrayList filefoundFiles = new ArrayList();
 
                 for (int ifileindex = 0; ifileindex < strExtenstion.Count(); ifileindex++)
                 {
                     if (!string.IsNullOrEmpty(strExtenstion[ifileindex]))
                     {
-                        foreach (FileInfo fileFolderFileInfo in ddLookupsFiles.GetFiles("*" + strExtenstion[ifileindex]))
+                        foreach (FileInfo fileFolderFileInfo in folderInfo.GetFiles("*" + strExtenstion[ifileindex]))
                         {
                             if (fileFolderFileInfo.Extension.ToLower() == "." + strExtenstion[ifileindex].ToLower())
                             {
